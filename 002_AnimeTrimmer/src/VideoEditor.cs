@@ -191,7 +191,7 @@ namespace Anime_Trimmer
             Process proc = Process.Start(startInfo);
 
             //Get the output from the process
-            string output = proc.StandardOutput.ReadToEnd();
+            string output = proc.StandardError.ReadToEnd();
             proc.WaitForExit();
             Debug.WriteLine(output);
 
