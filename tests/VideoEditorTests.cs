@@ -38,6 +38,18 @@ namespace Anime_Trimmer.Tests
         }
 
         [Fact]
+        public void Trim_FailsWhenTheConverterCannotWriteTheDestination()
+        {
+            string destination = Path.GetFullPath(Path.Combine("missing", "trimmed.mp4"));
+            VideoEditor editor = new VideoEditor();
+            List<int> percentages = new List<int>();
+            editor.PercentageChanged += percentages.Add;
+
+            Assert.Throws<InvalidOperationException>(() => editor.Trim(Source, destination, TimeSpan.Zero, TimeSpan.FromSeconds(1)));
+            Assert.DoesNotContain(100, percentages);
+        }
+
+        [Fact]
         public void ShowOutput_EchoesTheConverterLinesOnlyWhenAskedTo()
         {
             string destination = Path.GetFullPath("echoed.mp4");

@@ -161,9 +161,11 @@ namespace Anime_Trimmer
             proc.BeginErrorReadLine();
             proc.BeginOutputReadLine();
             proc.WaitForExit();
+            if (proc.ExitCode != 0)
+                throw new InvalidOperationException($"The converter failed on \"{sourceFile}\" with exit code {proc.ExitCode}.");
 
-            // Reported after exit so listeners always end at 100, even when no time line ever
-            // matched.
+            // Reported after a successful exit so listeners always end at 100, even when no time
+            // line ever matched.
             Action<int> finished = this.PercentageChandgedCall;
             if (finished != null)
                 finished(100);
