@@ -161,8 +161,10 @@ namespace Anime_Trimmer
             proc.BeginErrorReadLine();
             proc.BeginOutputReadLine();
             proc.WaitForExit();
-            if (proc.ExitCode != 0)
-                throw new InvalidOperationException($"The converter failed on \"{sourceFile}\" with exit code {proc.ExitCode}.");
+            int exitCode = proc.ExitCode;
+            proc.Dispose();
+            if (exitCode != 0)
+                throw new InvalidOperationException($"The converter failed on \"{sourceFile}\" with exit code {exitCode}.");
 
             // Reported after a successful exit so listeners always end at 100, even when no time
             // line ever matched.
@@ -195,6 +197,7 @@ namespace Anime_Trimmer
             //Get the output from the process
             string output = proc.StandardError.ReadToEnd();
             proc.WaitForExit();
+            proc.Dispose();
             Debug.WriteLine(output);
 
             //Get the duration out of the string
