@@ -113,7 +113,12 @@ namespace Lanrinex.AnimeTrimmer.Desktop
             Watch = Stopwatch.StartNew();
             bool finished = false;
             Task.Factory.StartNew(UpdateTime);
-            Task.Factory.StartNew(StartTrimming);
+            // A failed trim stops the clock and is shown to the user instead of being lost with the task.
+            Task.Factory.StartNew(StartTrimming).ContinueWith(task =>
+            {
+                finished = true;
+                MessageBox.Show(this, task.Exception.GetBaseException().Message);
+            }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
 
             void UpdateTime()
             {
