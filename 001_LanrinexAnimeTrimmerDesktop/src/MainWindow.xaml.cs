@@ -101,6 +101,7 @@ namespace Lanrinex.AnimeTrimmer.Desktop
 
             int count = 0;
 
+            stackPanel1.Children.Clear();
             foreach (string file in files)
                 stackPanel1.Children.Add(GetProgressPanel(file, count++));
             // Only m:ss or mm:ss is accepted; any other text throws FormatException before any
