@@ -17,7 +17,7 @@ namespace Anime_Trimmer
         // Private constants
         private const int SW_HIDE = 0;
         // Private fields
-        private Action<int> PercentageChandgedCall;
+        private Action<int> PercentageChangedCall;
         private bool _OutputEnabled = false;
         private TimeSpan _TotalDuration = new TimeSpan(0);
         // Private properties
@@ -51,31 +51,31 @@ namespace Anime_Trimmer
         {
             add
             {
-                Action<int> value2;
-                Action<int> action = this.PercentageChandgedCall;
+                Action<int> expected;
+                Action<int> current = this.PercentageChangedCall;
                 do
                 {
-                    value2 = action;
-                    Action<int> value3 = (Action<int>)Delegate.Combine(value2, value);
+                    expected = current;
+                    Action<int> combined = (Action<int>)Delegate.Combine(expected, value);
                     // Lock-free add: the combined delegate is stored only if the field still holds
                     // the one it was built from, otherwise the loop retries with the newer value.
-                    action = Interlocked.CompareExchange(ref this.PercentageChandgedCall, value3, value2);
+                    current = Interlocked.CompareExchange(ref this.PercentageChangedCall, combined, expected);
                 }
-                while (action != value2);
+                while (current != expected);
             }
             remove
             {
-                Action<int> value2;
-                Action<int> action = this.PercentageChandgedCall;
+                Action<int> expected;
+                Action<int> current = this.PercentageChangedCall;
                 do
                 {
-                    value2 = action;
-                    Action<int> value3 = (Action<int>)Delegate.Remove(value2, value);
+                    expected = current;
+                    Action<int> remaining = (Action<int>)Delegate.Remove(expected, value);
                     // Same compare-and-swap retry as add, so concurrent removals and additions
                     // never lose a handler.
-                    action = Interlocked.CompareExchange(ref this.PercentageChandgedCall, value3, value2);
+                    current = Interlocked.CompareExchange(ref this.PercentageChangedCall, remaining, expected);
                 }
-                while (action != value2);
+                while (current != expected);
             }
         }
         // Class constructors
@@ -95,7 +95,7 @@ namespace Anime_Trimmer
             {
                 // Copied into a local so a handler removed on another thread between the null
                 // check and the call cannot leave a null delegate.
-                Action<int> percentageChanged = this.PercentageChandgedCall;
+                Action<int> percentageChanged = this.PercentageChangedCall;
                 // Only whole seconds are captured; any fraction after them is dropped before
                 // parsing.
                 Regex regex = new Regex(@"time=\d\d:\d\d:\d\d");
@@ -168,7 +168,7 @@ namespace Anime_Trimmer
 
             // Reported after a successful exit so listeners always end at 100, even when no time
             // line ever matched.
-            Action<int> finished = this.PercentageChandgedCall;
+            Action<int> finished = this.PercentageChangedCall;
             if (finished != null)
                 finished(100);
         }
