@@ -19,7 +19,7 @@ namespace Anime_Trimmer
         // Private fields
         private Action<int> PercentageChangedCall;
         private bool _OutputEnabled = false;
-        private TimeSpan _TotalDuration = new TimeSpan(0);
+        private TimeSpan _TotalDuration = TimeSpan.Zero;
         // Private properties
         private bool OutputEnabled
         {
