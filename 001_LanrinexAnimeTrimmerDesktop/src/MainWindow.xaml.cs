@@ -158,8 +158,8 @@ namespace Lanrinex.AnimeTrimmer.Desktop
                 finished = true;
                 lbTime.Dispatcher.Invoke(new Action(() =>
                 {              
-                    lbTime.FontWeight = FontWeight.FromOpenTypeWeight(700);
-                    lbCount.FontWeight = FontWeight.FromOpenTypeWeight(700);
+                    lbTime.FontWeight = FontWeights.Bold;
+                    lbCount.FontWeight = FontWeights.Bold;
                     lbTime.Foreground = Brushes.Green;
                     lbCount.Foreground = Brushes.Green;
 
